@@ -269,8 +269,9 @@ namespace ObdeVel.Bridge {
 				socket.EnableBroadcast = true;
 				const int SIO_UDP_CONNRESET = -1744830452;
 				// Set before ReceiveUdp starts, because any SocketException there ends the receive
-				// loop for good.
-				socket.Client.IOControl(SIO_UDP_CONNRESET, new byte[4], null);
+				// loop for good. The control code exists only on Windows.
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+					socket.Client.IOControl(SIO_UDP_CONNRESET, new byte[4], null);
 			} catch {
 				socket.Close();
 				throw;
