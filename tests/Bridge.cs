@@ -121,7 +121,8 @@ namespace ObdeVel.Bridge.Tests {
       byte[] mask = { 1, 2, 3, 4 };
       var frame = new MemoryStream();
       frame.WriteByte((byte)first);
-      frame.WriteByte((byte)((masked ? 128 : 0) | body.Length));
+      frame.WriteByte((byte)((masked ? 128 : 0) | Math.Min(body.Length, 126)));
+      if (body.Length >= 126) { frame.WriteByte((byte)(body.Length >> 8)); frame.WriteByte((byte)body.Length); }
       if (masked) frame.Write(mask, 0, 4);
       for (int i = 0; i < body.Length; i++) frame.WriteByte((byte)(masked ? body[i] ^ mask[i % 4] : body[i]));
       stream.Write(frame.ToArray(), 0, (int)frame.Length);
@@ -142,7 +143,8 @@ namespace ObdeVel.Bridge.Tests {
     }
 
     /// <summary>True when the bridge ends the connection.</summary>
-    public bool Ended() {
+    public bool Ended(int seconds = 10) {
+      tcp.ReceiveTimeout = seconds * 1000;
       try { return stream.ReadByte() < 0; }
       catch (IOException e) {
         var error = e.InnerException as SocketException;

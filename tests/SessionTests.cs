@@ -12,6 +12,7 @@ namespace ObdeVel.Bridge.Tests {
             Assert.Equal("{\"type\":\"error\",\"message\":\"Wrong pairing code\"}", ws.Ask("{\"type\":\"hello\",\"token\":\"" + code + "\"}"));
             Assert.True(ws.Ended());
           }
+        using (Ws ws = bridge.Open()) Assert.True(ws.Ended(20));
       }
     }
 
@@ -37,6 +38,21 @@ namespace ObdeVel.Bridge.Tests {
         Assert.StartsWith("{\"type\":\"ports\"", ws.Next());
         ws.Send(0x81, "{\"type\":\"ports\"}", masked: false);
         Assert.True(ws.Ended());
+      }
+    }
+
+    [Fact]
+    public void EndsOnACloseFrameOrAMessageOver64KiB() {
+      using (var bridge = new Bridge()) {
+        using (Ws ws = bridge.Paired()) {
+          ws.Send(0x88, "");
+          Assert.True(ws.Ended());
+        }
+        using (Ws ws = bridge.Paired()) {
+          ws.Send(0x01, new string(' ', 40000));
+          ws.Send(0x80, new string(' ', 30000));
+          Assert.True(ws.Ended());
+        }
       }
     }
   }
