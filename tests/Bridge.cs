@@ -129,10 +129,10 @@ namespace ObdeVel.Bridge.Tests {
     }
 
     public Tuple<int, string> Receive() {
-      byte[] head = Exactly(2);
+      byte[] head = Exactly(stream, 2);
       int length = head[1];
-      if (length == 126) { byte[] extended = Exactly(2); length = extended[0] << 8 | extended[1]; }
-      return Tuple.Create(head[0] & 15, Encoding.UTF8.GetString(Exactly(length)));
+      if (length == 126) { byte[] extended = Exactly(stream, 2); length = extended[0] << 8 | extended[1]; }
+      return Tuple.Create(head[0] & 15, Encoding.UTF8.GetString(Exactly(stream, length)));
     }
 
     public string Next() { return Receive().Item2; }
@@ -156,7 +156,7 @@ namespace ObdeVel.Bridge.Tests {
       return int.Parse(Regex.Match(message, "\"client\":(\\d+)").Groups[1].Value);
     }
 
-    byte[] Exactly(int count) {
+    public static byte[] Exactly(Stream stream, int count) {
       byte[] data = new byte[count];
       for (int done = 0, n; done < count; done += n)
         if ((n = stream.Read(data, done, count - done)) == 0) throw new EndOfStreamException();

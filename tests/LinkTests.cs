@@ -10,12 +10,7 @@ using Xunit;
 
 namespace ObdeVel.Bridge.Tests {
   public class LinkTests {
-    static string Read(Stream stream, int count) {
-      byte[] data = new byte[count];
-      for (int done = 0, n; done < count; done += n)
-        if ((n = stream.Read(data, done, count - done)) == 0) throw new EndOfStreamException();
-      return Encoding.ASCII.GetString(data);
-    }
+    static string Read(Stream stream, int count) { return Encoding.ASCII.GetString(Ws.Exactly(stream, count)); }
 
     [Theory]
     [InlineData(false)]
