@@ -16,7 +16,7 @@ namespace ObdeVel.Bridge.Tests {
       using (Process stub = Process.Start(start)) {
         try {
           for (int i = 0; i < 100 && !File.Exists(end); i++) Thread.Sleep(100);
-          using (var bridge = new Bridge("--token " + Bridge.Code, Path.Combine(Path.GetTempPath(), "modemlines.so")))
+          using (var bridge = new Bridge(preload: Path.Combine(Path.GetTempPath(), "modemlines.so")))
           using (Ws ws = bridge.Paired())
           using (var device = new FileStream(end, FileMode.Open, FileAccess.ReadWrite)) {
             Assert.Contains("\"" + name + "\"", ws.Ask("{\"type\":\"ports\"}"));
