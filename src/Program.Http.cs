@@ -14,7 +14,6 @@ namespace ObdeVel.Bridge {
   using System.Security.Cryptography;
   using System.Text;
   using System.Threading.Tasks;
-  using System.Web.Script.Serialization;
 
   static partial class Program {
     static async Task<bool> Handshake(NetworkStream stream) {
