@@ -77,7 +77,7 @@ namespace ObdeVel.Bridge
             try { Console.Title = "CalsaZa"; } catch (IOException) { }
             string url = "http://127.0.0.1:" + port + "/" + HomePage;
             Log.Line(new string('=', 62));
-            Log.Line("  CalsaZa 2.0");
+            Log.Line("  CalsaZa " + Version);
             Log.Line("  Simulator    : " + url);
             Log.Line("  Pairing code : " + token);
             Log.Line("  Keep this window open. Close it to stop the bridge.");
