@@ -242,16 +242,14 @@ namespace ObdeVel.Bridge {
 		/// </summary>
 		async Task OpenUdp(Dictionary<string, object> message) {
 			Close();
-			bool server = Program.Text(message, "mode") == "server";
+			bool serverMode = Program.Text(message, "mode") == "server";
 			bool wildcard = Program.Text(message, "scope") == "network";
 			IPEndPoint fixedPeer = null;
-			string hostName = "";
 			int localPort = Number(message, "localPort", 0);
 			if (localPort < 0 || localPort > 65535) throw new ArgumentException("Local port must be 0-65535");
-			int remotePort = 0;
-			if (!server) {
-				hostName = (Program.Text(message, "host") ?? "").Trim();
-				remotePort = Port(message);
+			if (!serverMode) {
+				string hostName = (Program.Text(message, "host") ?? "").Trim();
+				int remotePort = Port(message);
 				IPAddress[] addresses = await Dns.GetHostAddressesAsync(hostName);
 				foreach (IPAddress address in addresses) {
 					if (address.AddressFamily == AddressFamily.InterNetwork) {
@@ -261,7 +259,7 @@ namespace ObdeVel.Bridge {
 				}
 				if (fixedPeer == null) throw new ArgumentException("No IPv4 address for " + hostName);
 			}
-			bool loopback = server ? !wildcard : IPAddress.IsLoopback(fixedPeer.Address);
+			bool loopback = serverMode ? !wildcard : IPAddress.IsLoopback(fixedPeer.Address);
 			var socket = new UdpClient(AddressFamily.InterNetwork);
 			try {
 				socket.ExclusiveAddressUse = true;
@@ -279,26 +277,25 @@ namespace ObdeVel.Bridge {
 			udp = socket;
 			if (fixedPeer != null) udpPeers[0] = fixedPeer;
 			int port = ((IPEndPoint)socket.Client.LocalEndPoint).Port;
-			await Send("type", "udp_ready", "port", port, "addresses", LocalAddresses(server && wildcard));
+			await Send("type", "udp_ready", "port", port, "addresses", LocalAddresses(serverMode && wildcard));
 			Log.Line("UDP open on port " + port);
 			_ = ReceiveUdp(socket);
 		}
 
 		async Task ReceiveUdp(UdpClient socket) {
-			// This local map, which hides the peers field, gives each new sender endpoint a
-			// lasting id; once MaxPeers senders are known, datagrams from further ones are dropped
-			// without notice.
-			var peers = new Dictionary<string, int>();
+			// Gives each new sender endpoint a lasting id; once MaxPeers senders are known,
+			// datagrams from further ones are dropped without notice.
+			var senderIds = new Dictionary<string, int>();
 			try {
 				while (ReferenceEquals(udp, socket)) {
 					UdpReceiveResult result = await socket.ReceiveAsync();
 					string endpoint = result.RemoteEndPoint.ToString();
 					int id;
 					if (!udpPeers.TryGetValue(0, out IPEndPoint fixedPeer) || fixedPeer.ToString() != endpoint) {
-						if (!peers.TryGetValue(endpoint, out id)) {
-							if (peers.Count >= MaxPeers) continue;
+						if (!senderIds.TryGetValue(endpoint, out id)) {
+							if (senderIds.Count >= MaxPeers) continue;
 							id = Interlocked.Increment(ref nextId);
-							peers[endpoint] = id;
+							senderIds[endpoint] = id;
 							udpPeers[id] = result.RemoteEndPoint;
 							await Send("type", "client_open", "client", id, "peer", endpoint);
 						}
