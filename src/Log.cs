@@ -10,8 +10,6 @@ using System.Threading;
 
 #endregion
 
-#region Namespaces
-
 namespace ObdeVel.Bridge {
     internal static class Log {
         #region Fields
@@ -47,4 +45,3 @@ namespace ObdeVel.Bridge {
         }
     }
 }
-#endregion
