@@ -90,9 +90,8 @@ namespace ObdeVel.Bridge {
       string name = line[1].Split('?')[0].TrimStart('/');
       if (name.Length == 0) name = HomePage;
 
-      Assembly self = Assembly.GetExecutingAssembly();
       // Only names that exist as embedded resources can be returned; any other name gets a 404.
-      Stream data = self.GetManifestResourceStream("web/" + name);
+      Stream data = Assembly.GetExecutingAssembly().GetManifestResourceStream("web/" + name);
       if (data == null) {
         await Reply(stream, "404 Not Found", "text/plain", Encoding.UTF8.GetBytes("Not found"));
         return;

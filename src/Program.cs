@@ -151,8 +151,7 @@ namespace ObdeVel.Bridge
                 {
                     if (!await Handshake(stream)) return;            // a plain page visit, or refused
                     session = new Session(stream);
-                    string first = await session.Read();
-                    var hello = Parse(first);
+                    var hello = Parse(await session.Read());
                     // The first message must be a JSON object whose type is hello and whose token
                     // matches. JSON that is not an object, or a missing field, is refused here,
                     // while malformed JSON throws and ends the connection.
