@@ -78,16 +78,16 @@ namespace ObdeVel.Bridge {
 
     static async Task ServeFile(NetworkStream stream, string requestLine, Dictionary<string, string> headers) {
       string host;
-      string[] line = requestLine.Split(' ');
+      string[] parts = requestLine.Split(' ');
       if (!headers.TryGetValue("Host", out host)
           || (host != "127.0.0.1:" + port && host != "localhost:" + port)
-          || line.Length < 2 || line[0] != "GET") {
+          || parts.Length < 2 || parts[0] != "GET") {
         await Reply(stream, "403 Forbidden", "text/plain", new byte[0]);
         return;
       }
       // Drops the query string and any leading slashes, so GET /app.js?v=3 looks up the resource
       // web/app.js, and GET / gets the home page.
-      string name = line[1].Split('?')[0].TrimStart('/');
+      string name = parts[1].Split('?')[0].TrimStart('/');
       if (name.Length == 0) name = HomePage;
 
       // Only names that exist as embedded resources can be returned; any other name gets a 404.
